@@ -1,0 +1,6 @@
+namespace Updater;
+
+public interface IInstallerSignatureVerifier
+{
+    SignatureVerificationResult Verify(string installerPath);
+}

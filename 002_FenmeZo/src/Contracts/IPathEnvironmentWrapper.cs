@@ -1,0 +1,7 @@
+namespace FenmeZo.Contracts
+{
+    public interface IPathEnvironmentWrapper
+    {
+        string GetPrivateKeyFilePath();
+    }
+}

@@ -1,0 +1,10 @@
+using System.Threading.Tasks;
+
+namespace FenmeZo.Contracts
+{
+    public interface IRegistration
+    {
+        Task Start();
+        Task Uninstall();
+    }
+}

@@ -1,0 +1,10 @@
+using System.Threading.Tasks;
+
+namespace FenmeZo.Contracts
+{
+    public interface IRegistrationService
+    {
+        Task<string> GetRegistrationPrivateKey();
+        Task<bool> Uninstall(string key);
+    }
+}
