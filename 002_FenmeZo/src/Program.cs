@@ -1,4 +1,3 @@
-using Application;
 using System.Diagnostics.CodeAnalysis;
 using Updater;
 

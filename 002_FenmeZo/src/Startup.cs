@@ -1,9 +1,5 @@
-using Application.Application.FileProviders.S3FileProvider;
-using Application.Http;
-using Application.Http.ContentManagerApi;
-using Application.Logging;
+using FenmeZo.Application.FileProviders.AWS.S3FileProvider;
 using FenmeZo.Application.FileProviders.Core;
-using FenmeZo.Application.FileProviders.NorrorixFileProvider;
 using FenmeZo.BusinessLogic;
 using FenmeZo.Contracts;
 using NLog.Extensions.Logging;

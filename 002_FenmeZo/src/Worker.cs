@@ -1,6 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
 using FenmeZo.Application.FileProviders.Core;
-using Http;
 
 namespace FenmeZo;
 

@@ -55,7 +55,7 @@ namespace FenmeZo.Application.FileProviders.AWS.S3FileProvider.BusinessLogic
             var fileKey = $"{datePath}/{guid}/{relativePath}";
 
             // The extension keeps its leading dot and its case, and GetContentType compares
-            // case-sensitively, so ".PDF" is not matched and throws.
+            // without regard to case, so ".PDF" maps like ".pdf".
             var fileExtension = Path.GetExtension(_filePath);
             var fileName = Path.GetFileName(_filePath);
 
@@ -121,7 +121,7 @@ namespace FenmeZo.Application.FileProviders.AWS.S3FileProvider.BusinessLogic
         {
             // An empty or unlisted extension throws NotSupportedException, so GetFileInfo returns
             // nothing for that file; ".heif" maps to "image/heic" as written.
-            return extension switch
+            return extension.ToLowerInvariant() switch
             {
                 ".pdf" => "application/pdf",
                 ".doc" => "application/msword",

@@ -1,0 +1,7 @@
+namespace FenmeZo.BusinessLogic
+{
+    public class RegistrationResultDto
+    {
+        public string PrivateKey { get; set; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace FenmeZo.Application.FileProviders.Core;
+
+public interface IFenmeZoLogger
+{
+    void Log(string message);
+}
