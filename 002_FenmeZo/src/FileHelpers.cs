@@ -12,6 +12,7 @@ namespace FenmeZo
     public class FileHelpers : IFileHelpers
     {
         public const string PersistentLogFileName = "PersistentLog.txt";
+        public const string RejectedFolderName = "Rejected";
         static readonly Action<ILogger, string, Exception> LogMoveError =
             LoggerMessage.Define<string>(LogLevel.Error, 0, "FileHelpers - MoveFilesAsync: Filename ({file})");
 
@@ -64,7 +65,7 @@ namespace FenmeZo
         private static bool IsExcludedPath(string filePath)
         {
             return filePath.Split([Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar])
-                .Any(segment => segment.Equals("Rejected", StringComparison.OrdinalIgnoreCase));
+                .Any(segment => segment.Equals(RejectedFolderName, StringComparison.OrdinalIgnoreCase));
         }
 
         public async Task<Stream> GetStream(string fullFilePath)

@@ -13,7 +13,6 @@ namespace FenmeZo;
 /// </summary>
 public class FileWatcher(IFileHelpers fileHelpers, S3FileUploader uploader, ILogger<FileWatcher> logger) : IWatcher, IScheduledTask
 {
-    private const string RejectedFolderName = "Rejected";
     private readonly List<FileSystemWatcher> watchers = [];
     private readonly ConcurrentDictionary<string, bool> changedDirectories = new();
     private volatile bool isRunning;
@@ -79,8 +78,8 @@ public class FileWatcher(IFileHelpers fileHelpers, S3FileUploader uploader, ILog
         }
         catch (Exception ex)
         {
-            logger.LogError("Upload of {File} failed, moving it to {Folder}: {Reason}", file.FilePath, RejectedFolderName, ex.Message);
-            await fileHelpers.MoveFilesAsync([file.FilePath], Path.Combine(file.FileWatchedPath, RejectedFolderName), logger: logger);
+            logger.LogError("Upload of {File} failed, moving it to {Folder}: {Reason}", file.FilePath, FileHelpers.RejectedFolderName, ex.Message);
+            await fileHelpers.MoveFilesAsync([file.FilePath], Path.Combine(file.FileWatchedPath, FileHelpers.RejectedFolderName), logger: logger);
             fileHelpers.WriteToPersistedLogfile($"{DateTime.Now:yyyy-MM-dd HH:mm:ss} - {file.FilePath} - {ex.Message}", file.FileWatchedPath);
         }
     }
