@@ -45,6 +45,7 @@ public class RegistrationTests
             return TestHost.Answer("", serverStatus);
         }, Settings);
         var keys = host.Services.GetRequiredService<IRegistrationPrivateKeyService>();
+        await keys.SavePrivateKey("private-key-of-an-earlier-and-longer-registration");
         await keys.SavePrivateKey("private-key-2");
 
         await host.Services.GetRequiredService<IRegistration>().Uninstall();

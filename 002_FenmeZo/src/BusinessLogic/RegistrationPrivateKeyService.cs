@@ -37,7 +37,7 @@ namespace FenmeZo.BusinessLogic
                 _fenmeZoLogger.Log("Saving registration private key");
                 var encryptedPrivateKey = _protector.Protect(privateKey);
                 Directory.CreateDirectory(Path.GetDirectoryName(_privateKeyFilePath));
-                using var fs = new FileStream(_privateKeyFilePath, FileMode.OpenOrCreate);
+                using var fs = new FileStream(_privateKeyFilePath, FileMode.Create);
                 using var writer = new StreamWriter(fs);
                 await writer.WriteAsync(encryptedPrivateKey);
                 await writer.FlushAsync();
