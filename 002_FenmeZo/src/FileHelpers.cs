@@ -117,6 +117,7 @@ namespace FenmeZo
                 fullDestFilePath = FixPath(fullDestFilePath);
 
                 var operationFailed = true;
+                Exception moveException = null;
                 var exception = await RetryHelper<Task>.Retry(async () =>
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(fullDestFilePath));
@@ -124,7 +125,7 @@ namespace FenmeZo
                     if (File.Exists(fullDestFilePath)) // Create a new destination filename if destination file already exists, to allow file to be transported as if it was a new file.
                         fullDestFilePath = CreateNewDestinationFilename(fullDestFilePath);
 
-                    await RetryHelper<Task>.Retry(() =>
+                    moveException = await RetryHelper<Task>.Retry(() =>
                     {
                         File.Move(newFile, fullDestFilePath);
                         operationFailed = false;
@@ -133,7 +134,7 @@ namespace FenmeZo
                 });
 
                 if (operationFailed && logger != null)
-                    LogMoveError(logger, newFile, exception);
+                    LogMoveError(logger, newFile, exception ?? moveException);
             }
         }
 
@@ -168,7 +169,7 @@ namespace FenmeZo
                 {
                     if (string.Compare(splitDir[i], tempDir[i], true) != 0)
                     {
-                        commonLength = i - 1;
+                        commonLength = i;
                         break;
                     }
                 }

@@ -5,7 +5,7 @@ namespace FenmeZo
 {
     public static class RetryHelper<T>
     {
-        private static readonly Random random = new Random();
+        private static readonly Random random = Random.Shared;
 
         public static async Task<Exception> Retry(Func<Task> action, int maxRetry = 5)
         {
@@ -16,7 +16,7 @@ namespace FenmeZo
                 try
                 {
                     await action();
-                    break;
+                    return null;
                 }
                 catch (Exception ex)
                 {

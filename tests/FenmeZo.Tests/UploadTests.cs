@@ -62,6 +62,24 @@ public class UploadTests
         Assert.Throws<NotSupportedException>(() => new FileService(binary, watchDirectory).GetFileInfo());
     }
 
+    [Fact]
+    public async Task MovedFilesKeepTheirFoldersBelowTheirCommonRoot_AndARetryThatSucceedsLaterReportsNoError()
+    {
+        var root = Directory.CreateTempSubdirectory("fenmezo-move-").FullName;
+        string[] files = [Path.Combine(root, "in", "a", "x.pdf"), Path.Combine(root, "in", "b", "y.pdf")];
+        foreach (var file in files)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+            File.WriteAllText(file, "x");
+        }
+
+        await new FileHelpers().MoveFilesAsync(files, Path.Combine(root, "out"));
+        var attempts = 0;
+
+        Assert.True(File.Exists(Path.Combine(root, "out", "a", "x.pdf")) && File.Exists(Path.Combine(root, "out", "b", "y.pdf")));
+        Assert.Null(await RetryHelper<Task>.Retry(() => ++attempts == 1 ? throw new IOException("locked") : Task.CompletedTask));
+    }
+
     [Theory]
     [InlineData(HttpStatusCode.Forbidden, """{"reason":"key revoked"}""", typeof(UnauthorizedAccessException), "key revoked")]
     [InlineData(HttpStatusCode.InternalServerError, "storage down", typeof(Exception), "storage down")]
