@@ -178,7 +178,7 @@ public class Worker : BackgroundService
                 {
                     logger.LogError(ex.Message);
                 }
-            }, cancellationToken);
+            }, cancellationToken).Unwrap();
         }
     }
 }
