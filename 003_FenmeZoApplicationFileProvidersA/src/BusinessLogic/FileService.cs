@@ -74,11 +74,11 @@ namespace FenmeZo.Application.FileProviders.AWS.S3FileProvider.BusinessLogic
         /// <returns>Forward-slash-separated relative path (e.g., "Data/Reports/file.xlsx")</returns>
         private string GetFileNameAndPath()
         {
-            // Takes the first root, in list order, that prefixes the file path without regard to
+            // Takes the first root, in list order, that the file path lies under, without regard to
             // case, so when roots are nested the one listed first wins.
             var directoryPath = _directoryWatchPath
                                     ?.Split(';')
-                                    .FirstOrDefault(dp => _filePath.StartsWith(dp, StringComparison.OrdinalIgnoreCase))
+                                    .FirstOrDefault(dp => _filePath.StartsWith(dp.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                                 ?? string.Empty;
 
             if (!string.IsNullOrEmpty(directoryPath))
@@ -86,7 +86,7 @@ namespace FenmeZo.Application.FileProviders.AWS.S3FileProvider.BusinessLogic
                 // For example, root "C:\Watch" and file "C:\Watch\Data\a.pdf" give "\Data\a.pdf",
                 // then "Data\a.pdf" after the trim, then "Data/a.pdf".
                 return _filePath
-                    .Replace(directoryPath, string.Empty)
+                    .Substring(directoryPath.Length)
                     .TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)
                     .Replace("\\", "/");
             }
