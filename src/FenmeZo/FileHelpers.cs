@@ -105,8 +105,8 @@ namespace FenmeZo
                 var fullDestFilePath = "";
                 if (useCommonRoot)
                 { 
-                    var r = newFile.Replace(commonRoot, destinationDirectory);
-                    var destination = Path.GetDirectoryName(r);
+                    var destinationFile = newFile.Replace(commonRoot, destinationDirectory);
+                    var destination = Path.GetDirectoryName(destinationFile);
                     fullDestFilePath = Path.Combine(destination, newFileName);
                 }
                 else

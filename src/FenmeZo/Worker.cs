@@ -69,7 +69,7 @@ public class Worker : BackgroundService
 
             logger.LogInformation("Found {Count} watch directories to monitor", directories.Count);
 
-            var isFirstWatchDirectrory = true;
+            var isFirstWatchDirectory = true;
             foreach (var watchDirectory in directories)
             {
                 try
@@ -82,10 +82,10 @@ public class Worker : BackgroundService
                     }
 
                     logger.LogInformation("Attempting to start file watcher for directory: {WatchDirectory}", watchDirectory);
-                    if (isFirstWatchDirectrory)
+                    if (isFirstWatchDirectory)
                     {
                         fileWatcher.SetWatchPath(watchDirectory);
-                        isFirstWatchDirectrory = false;
+                        isFirstWatchDirectory = false;
                     }
                     else
                     {

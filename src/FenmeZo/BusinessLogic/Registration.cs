@@ -6,26 +6,26 @@ namespace FenmeZo.BusinessLogic
     using Contracts;
 
     public class Registration(
-        IRegistrationPrivateKeyService registrationTokenService,
+        IRegistrationPrivateKeyService registrationPrivateKeyService,
         IRegistrationService registrationService,
         IFenmeZoLogger fenmeZoLogger
         ) : IRegistration
     {
         public async Task Start()
         {
-            var result = await registrationTokenService.GetPrivateKey();
+            var result = await registrationPrivateKeyService.GetPrivateKey();
             if (!string.IsNullOrWhiteSpace(result))
             {
                 return;
             }
 
             var key = await registrationService.GetRegistrationPrivateKey();
-            await registrationTokenService.SavePrivateKey(key);
+            await registrationPrivateKeyService.SavePrivateKey(key);
         }
 
         public async Task Uninstall()
         {
-            var privateKey = await registrationTokenService.GetPrivateKey();
+            var privateKey = await registrationPrivateKeyService.GetPrivateKey();
             if (string.IsNullOrWhiteSpace(privateKey))
             {
                 return;
@@ -47,7 +47,7 @@ namespace FenmeZo.BusinessLogic
                 fenmeZoLogger.Log("Server-side uninstall did not complete successfully; proceeding to remove local registration file anyway.");
             }
 
-            registrationTokenService.DeletePrivateKey();
+            registrationPrivateKeyService.DeletePrivateKey();
         }
     }
 }

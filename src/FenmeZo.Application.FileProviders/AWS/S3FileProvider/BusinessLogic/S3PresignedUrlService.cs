@@ -40,14 +40,14 @@ public class S3PresignedUrlService
     public async Task<PresignedUrlData> GetS3PresignedUrl(FileInformation fileInfo, string privateKey)
     {
         // S3 presigned URL provider address.
-        var connectionString = _configuration.GetValueOrEnvironment(Constants.Configuration.S3PresignedUrlProvider);
+        var presignedUrlProvider = _configuration.GetValueOrEnvironment(Constants.Configuration.S3PresignedUrlProvider);
 
         // API key for calling /upload. Distinct from `privateKey`, which is
         // forwarded in the payload as the registration key.
         var apiKey = _configuration.GetValueOrEnvironment(Constants.Configuration.RegistrationApiKey);
 
         // Validate required configuration — exit immediately if a required value is missing.
-        if (string.IsNullOrWhiteSpace(connectionString))
+        if (string.IsNullOrWhiteSpace(presignedUrlProvider))
         {
             _logger.LogError("S3PresignedUrlProvider is not configured in appsettings.json or environment variables. The upload process cannot proceed. The application will close.");
             // Environment.Exit ends the whole process, so the method never returns and no
@@ -68,7 +68,7 @@ public class S3PresignedUrlService
         {
             // new Uri throws UriFormatException when the configured address is not an absolute
             // URI.
-            httpClient.BaseAddress = new Uri(connectionString);
+            httpClient.BaseAddress = new Uri(presignedUrlProvider);
 
             // FileName carries the full storage key from FileService, not the bare file name.
             var payload = new S3PayloadDto
@@ -97,8 +97,7 @@ public class S3PresignedUrlService
             var jsonString = await response.Content.ReadAsStringAsync();
             // A missing body or a null ConnectionString becomes an empty string, and new Uri then
             // throws UriFormatException below.
-            var connectionStringDto = System.Text.Json.JsonSerializer.Deserialize<PresignedUrlDto>(jsonString)?.ConnectionString ?? "";
-            var presignedUrl = connectionStringDto;
+            var presignedUrl = System.Text.Json.JsonSerializer.Deserialize<PresignedUrlDto>(jsonString)?.ConnectionString ?? "";
 
             return new PresignedUrlData
             {
