@@ -1,4 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
+using FenmeZo.Contracts;
 using Updater;
 
 namespace FenmeZo;
@@ -44,7 +45,7 @@ public static class Program
             }
 
             var host = CreateHostBuilder(args).Build();
-            var registration = host.Services.GetService<FenmeZo.Contracts.IRegistration>();
+            var registration = host.Services.GetService<IRegistration>();
 
             if (isUninstall)
             {

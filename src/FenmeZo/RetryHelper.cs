@@ -54,8 +54,8 @@ namespace FenmeZo
 
         private static int TimeDelay(int retryAttempt)
         {
-            return (int)(System.TimeSpan.FromSeconds(Math.Pow(2, retryAttempt)) +
-                                System.TimeSpan.FromMilliseconds(random.Next(0, 1000))).TotalMilliseconds;
+            return (int)(TimeSpan.FromSeconds(Math.Pow(2, retryAttempt)) +
+                                TimeSpan.FromMilliseconds(random.Next(0, 1000))).TotalMilliseconds;
         }
     }
 }

@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using System.Security.Cryptography.X509Certificates;
 
 namespace Updater;
 
@@ -38,9 +39,9 @@ internal sealed class AuthenticodeSignatureVerifier : IInstallerSignatureVerifie
                 return new SignatureVerificationResult(false, $"{Describe(trustResult)} (0x{trustResult:X8})");
             }
 
-            using var signingCertificate = System.Security.Cryptography.X509Certificates.X509Certificate.CreateFromSignedFile(installerPath);
-            using var certificate = System.Security.Cryptography.X509Certificates.X509CertificateLoader.LoadCertificate(signingCertificate.GetRawCertData());
-            var signerName = certificate.GetNameInfo(System.Security.Cryptography.X509Certificates.X509NameType.SimpleName, forIssuer: false);
+            using var signingCertificate = X509Certificate.CreateFromSignedFile(installerPath);
+            using var certificate = X509CertificateLoader.LoadCertificate(signingCertificate.GetRawCertData());
+            var signerName = certificate.GetNameInfo(X509NameType.SimpleName, forIssuer: false);
 
             return string.Equals(signerName, _expectedSignerName, StringComparison.OrdinalIgnoreCase)
                 ? new SignatureVerificationResult(true, $"signed by {signerName}")

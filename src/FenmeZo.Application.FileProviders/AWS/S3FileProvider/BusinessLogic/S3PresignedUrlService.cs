@@ -12,6 +12,7 @@ using System;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Json;
+using System.Text.Json;
 using System.Threading.Tasks;
 using FenmeZo.Application.FileProviders.AWS.S3FileProvider.Models;
 using FenmeZo.Application.FileProviders.Core;
@@ -97,7 +98,7 @@ public class S3PresignedUrlService
             var jsonString = await response.Content.ReadAsStringAsync();
             // A missing body or a null ConnectionString becomes an empty string, and new Uri then
             // throws UriFormatException below.
-            var presignedUrl = System.Text.Json.JsonSerializer.Deserialize<PresignedUrlDto>(jsonString)?.ConnectionString ?? "";
+            var presignedUrl = JsonSerializer.Deserialize<PresignedUrlDto>(jsonString)?.ConnectionString ?? "";
 
             return new PresignedUrlData
             {
